@@ -33,7 +33,8 @@ namespace ASLauncherUpdater.Tests
             return address;
         }
 
-        /// <summary>Serves the body once at a free address and returns that address.</summary>
+        /// <summary>Serves the body once at a free address and returns that address. The listener is
+        /// not stopped: under Mono, Stop right after Close at times sends a second response into the body.</summary>
         private static string ServeOnce(byte[] body)
         {
             string address = FreeAddress();
@@ -46,7 +47,6 @@ namespace ASLauncherUpdater.Tests
                 context.Response.ContentLength64 = body.Length;
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
-                listener.Stop();
             });
             return address;
         }
