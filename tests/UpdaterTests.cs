@@ -16,10 +16,10 @@ namespace ASLauncherUpdater.Tests
 
         private static string Built(string project, string file) => Path.Combine(Root, project, "bin", "Debug", "net48", file);
 
-        private static Process Start(string exe, string args, bool iomap = false)
+        private static Process Start(string exe, string args)
         {
             ProcessStartInfo info = new("mono", $"\"{exe}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true };
-            if (iomap) info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(info);
         }
 
@@ -62,7 +62,7 @@ namespace ASLauncherUpdater.Tests
             File.Delete(Path.Combine(folder, "ASLauncher.exe")); // left by an earlier run: replacing it would prompt
             using Process server = Start(Built("stubs/UpdateServer", "UpdateServer.exe"), $"\"{launcher}\"");
             server.StandardOutput.ReadLine();
-            using Process updater = Start(Path.Combine(folder, "ASLauncherUpdater.exe"), "TRUE", true);
+            using Process updater = Start(Path.Combine(folder, "ASLauncherUpdater.exe"), "TRUE");
             try
             {
                 Assert.True(updater.WaitForExit(60000), "the updater did not finish");
