@@ -53,7 +53,7 @@ namespace ASLauncherUpdater
                 string Data = GetData(Global.VersionsAddress);
                 VersionIndex Ver = JsonConvert.DeserializeObject<VersionIndex>(Data);
                 lblMsg.SetText("正在下载启动器更新");
-                Download(Ver.LauncherPath, Global.BaseDir + "\\ASLauncher.download");
+                if (!Download(Ver.LauncherPath, Global.BaseDir + "\\ASLauncher.download")) throw new WebException();
                 DeleteFile(Global.LauncherExe);
                 FileInfo fileInfo = new(Global.BaseDir + "\\ASLauncher.download");
                 if (fileInfo.Exists) fileInfo.MoveTo(Global.LauncherExe);
@@ -86,8 +86,8 @@ namespace ASLauncherUpdater
 
         internal static string GetData(string url)
         {
-            WebClient webClient = new();
-            Stream Data = webClient.OpenRead(url);
+            using WebClient webClient = new();
+            using Stream Data = webClient.OpenRead(url);
             StreamReader reader = new(Data, System.Text.Encoding.UTF8);
             string Str = reader.ReadToEnd();
             Data.Close();
@@ -101,9 +101,9 @@ namespace ASLauncherUpdater
             try
             {
                 HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(url);
-                HttpWebResponse response = (HttpWebResponse)httpRequest.GetResponse();
-                Stream responseStream = response.GetResponseStream();
-                FileStream FileStream = new(savePath, FileMode.Create);
+                using HttpWebResponse response = (HttpWebResponse)httpRequest.GetResponse();
+                using Stream responseStream = response.GetResponseStream();
+                using FileStream FileStream = new(savePath, FileMode.Create);
                 byte[] Bytes = new byte[1024];
                 int Size = responseStream.Read(Bytes, 0, Bytes.Length);
                 while (Size > 0)

@@ -51,15 +51,22 @@ namespace ASLauncherUpdater.Tests
             return address;
         }
 
-        [Fact]
-        public void UpdateJobReplacesTheLauncherAndStartsItInDebugMode()
+        /// <summary>A new folder that holds the built updater and no launcher.</summary>
+        private static string CopyOfTheUpdater()
         {
-            string launcher = Built("stubs/Launcher", "ASLauncher.exe");
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             foreach (string file in Directory.GetFiles(Built("src", "")))
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             File.Delete(Path.Combine(folder, "ASLauncher.exe")); // left by an earlier run: replacing it would prompt
+            return folder;
+        }
+
+        [Fact]
+        public void UpdateJobReplacesTheLauncherAndStartsItInDebugMode()
+        {
+            string launcher = Built("stubs/Launcher", "ASLauncher.exe");
+            string folder = CopyOfTheUpdater();
             using Process server = Start(Built("stubs/UpdateServer", "UpdateServer.exe"), $"\"{launcher}\"");
             server.StandardOutput.ReadLine();
             using Process updater = Start(Path.Combine(folder, "ASLauncherUpdater.exe"), "TRUE");
@@ -74,6 +81,27 @@ namespace ASLauncherUpdater.Tests
             {
                 if (!updater.HasExited) updater.Kill();
                 server.Kill();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void UpdateJobInstallsNothingWhenTheDownloadFails()
+        {
+            string folder = CopyOfTheUpdater();
+            string config = Path.Combine(folder, "ASLauncherUpdater.exe.config");
+            string index = ServeOnce(Encoding.UTF8.GetBytes($"{{\"LauncherPath\":\"{FreeAddress()}\"}}"));
+            File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:8765/versions.json", index));
+            File.Copy(Built("stubs/Launcher", "ASLauncher.exe"), Path.Combine(folder, "ASLauncher.download")); // left by an earlier failed download
+            using Process updater = Start(Path.Combine(folder, "ASLauncherUpdater.exe"), "");
+            try
+            {
+                Assert.False(updater.WaitForExit(10000), "the updater ended instead of showing the error");
+                Assert.False(File.Exists(Path.Combine(folder, "ASLauncher.exe")));
+            }
+            finally
+            {
+                if (!updater.HasExited) updater.Kill();
                 Directory.Delete(folder, true);
             }
         }
