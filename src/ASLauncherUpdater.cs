@@ -36,7 +36,7 @@ namespace ASLauncherUpdater
 
         private void ControlUpdater_Tick(object sender, EventArgs e)
         {
-            picLoad.Image = (Image)Global.Bitmaps[Index];
+            picLoad.Image = Global.Bitmaps[Index];
             Index++;
             if (Index > Global.Bitmaps.Length - 1) Index = 0;
         }

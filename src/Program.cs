@@ -1,7 +1,5 @@
 using System;
-using System.IO.Compression;
 using System.Windows.Forms;
-using Newtonsoft.Json;
 
 namespace ASLauncherUpdater
 {
