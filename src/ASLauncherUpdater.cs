@@ -87,10 +87,10 @@ namespace ASLauncherUpdater
         internal static string GetData(string url)
         {
             using WebClient webClient = new();
-            using Stream Data = webClient.OpenRead(url);
-            StreamReader reader = new(Data, System.Text.Encoding.UTF8);
+            using Stream stream = webClient.OpenRead(url);
+            StreamReader reader = new(stream, System.Text.Encoding.UTF8);
             string Str = reader.ReadToEnd();
-            Data.Close();
+            stream.Close();
             return Str;
         }
 
@@ -103,16 +103,16 @@ namespace ASLauncherUpdater
                 HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(url);
                 using HttpWebResponse response = (HttpWebResponse)httpRequest.GetResponse();
                 using Stream responseStream = response.GetResponseStream();
-                using FileStream FileStream = new(savePath, FileMode.Create);
+                using FileStream fileStream = new(savePath, FileMode.Create);
                 byte[] Bytes = new byte[1024];
                 int Size = responseStream.Read(Bytes, 0, Bytes.Length);
                 while (Size > 0)
                 {
-                    FileStream.Write(Bytes, 0, Size);
-                    FileStream.Flush();
+                    fileStream.Write(Bytes, 0, Size);
+                    fileStream.Flush();
                     Size = responseStream.Read(Bytes, 0, Bytes.Length);
                 }
-                FileStream.Close();
+                fileStream.Close();
                 responseStream.Close();
                 response.Close();
                 httpRequest.Abort();
@@ -126,7 +126,7 @@ namespace ASLauncherUpdater
             if (thread != null && thread.IsAlive) thread.Abort();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnProc_Click(object sender, EventArgs e)
         {
             btnProc.Enabled = false;
             btnProc.Text = "正在终止";
@@ -173,7 +173,7 @@ namespace ASLauncherUpdater
             btnProc.TabIndex = 2;
             btnProc.Text = "终止操作";
             btnProc.UseVisualStyleBackColor = true;
-            btnProc.Click += button1_Click;
+            btnProc.Click += btnProc_Click;
             AutoScaleDimensions = new SizeF(6F, 12F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new Size(271, 94);
